@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using WindowsFormsApplication1;
@@ -74,4 +75,37 @@ namespace dalveLix
         public const byte KGM = 0x04;
     }
 
+    /// <summary>
+    /// The serial ports the window monitors, one RCVREC a supported USB serial port.
+    /// </summary>
+    public class COMMS
+    {
+        public static RCVREC xDev;
+        static Dictionary<string, RCVREC> monitored = new Dictionary<string, RCVREC>();
+
+        /// <summary>
+        /// Lists the supported ports found by CMM.getSerialPorts, each UNKNOW and not yet opened,
+        /// at the 115200 baud that discovery uses.
+        /// </summary>
+        public static void loadMonitoredPorts(uint devTypes, out Dictionary<string, RCVREC> ports)
+        {
+            ports = new Dictionary<string, RCVREC>();
+            foreach (string portName in CMM.getSerialPorts())
+            {
+                ports[portName] = new RCVREC() { portName = portName, port = null, state = DSTA.UNKNOW, baud = 115200 };
+            }
+            monitored = ports;
+        }
+
+        /// <summary>
+        /// Closes the monitored ports that are open, so no more data arrives.
+        /// </summary>
+        public static void stopLoop()
+        {
+            foreach (RCVREC dev in monitored.Values)
+            {
+                if (dev.port != null && dev.port.IsOpen) dev.port.Close();
+            }
+        }
+    }
 }

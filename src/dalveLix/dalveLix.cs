@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.IO.Ports;
-using renvoZo;
 
 namespace dalveLix
 {
@@ -703,7 +702,7 @@ namespace dalveLix
         public static bool duplicated(xWrenchRec wRec)
         {
             bool ret = false;
-            var key = (uint)((uint)wRec.wID << 16) | wRec.seqno;
+            var key = ((uint)wRec.tID << 16) | (uint)wRec.seqno;
             uint timeout;
             uint ctick = (uint)(DateTime.Now.Ticks / 10000000);
  

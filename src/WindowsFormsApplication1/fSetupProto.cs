@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace WindowsFormsApplication1
+{
+    public class fSetupProto : Form
+    {
+    }
+}
