@@ -28,6 +28,7 @@ namespace TReader.Tests
         {
             if (Path.GetFileName(Root) == "testhome") Directory.Delete(Root, true);
             Directory.CreateDirectory(Path.Combine(Root, "home"));
+            Environment.CurrentDirectory = Root;
             var ready = new ManualResetEvent(false);
             Control c = null;
             var ui = new Thread(() =>
@@ -80,17 +81,37 @@ namespace TReader.Tests
             return Run(() => o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args));
         }
 
+        /// <summary>Writes the System.Management stand-in's device file, one device a line.</summary>
+        public static void Devices(params string[] lines)
+        {
+            string file = Path.Combine(Root, "devices.txt");
+            File.WriteAllLines(file, lines);
+            Environment.SetEnvironmentVariable("WMI_DEVICE_FILE", file);
+        }
+
+        /// <summary>The rows a query gives, each as its column values.</summary>
+        public static List<object[]> Rows(string path, string sql)
+        {
+            using (var cnn = new SQLiteConnection("Data Source=" + path))
+            using (var cmd = new SQLiteCommand(sql, cnn))
+            {
+                cnn.Open();
+                var rows = new List<object[]>();
+                using (SQLiteDataReader r = cmd.ExecuteReader())
+                    while (r.Read())
+                    {
+                        var row = new object[r.FieldCount];
+                        r.GetValues(row);
+                        rows.Add(row);
+                    }
+                return rows;
+            }
+        }
+
         /// <summary>The tables of an SQLite file, by name.</summary>
         public static string[] Tables(string path)
         {
-            using (var cnn = new SQLiteConnection("Data Source=" + path))
-            using (var cmd = new SQLiteCommand("SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%' ORDER BY name", cnn))
-            {
-                cnn.Open();
-                var names = new List<string>();
-                using (SQLiteDataReader r = cmd.ExecuteReader()) while (r.Read()) names.Add(r.GetString(0));
-                return names.ToArray();
-            }
+            return Rows(path, "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%' ORDER BY name").Select(r => (string)r[0]).ToArray();
         }
 
         /// <summary>Waits up to 10 s for a condition checked on the window's thread.</summary>
