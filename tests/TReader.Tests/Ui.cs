@@ -15,13 +15,15 @@ namespace TReader.Tests
 {
     /// <summary>
     /// The window's thread: a message loop that runs for the whole test run, the way Program.Main's
-    /// Application.Run does. Every message box it raises is recorded in Boxes and closed.
+    /// Application.Run does. Every message box it raises is recorded in Boxes and closed, and a
+    /// file dialog is answered with the name given to Answer.
     /// </summary>
     static class Ui
     {
         /// <summary>The folder above HOME, which the test run settings point at bin/testhome/home.</summary>
         public static readonly string Root = Path.GetDirectoryName(Environment.GetEnvironmentVariable("HOME"));
         public static readonly List<string> Boxes = new List<string>();
+        public static string Answer;
         static Control host;
 
         static Ui()
@@ -56,9 +58,19 @@ namespace TReader.Tests
         {
             foreach (Form f in new List<Form>(Application.OpenForms.Cast<Form>()))
             {
-                if (f.GetType().Name != "MessageBoxForm") continue;
-                Boxes.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f));
-                f.Close();
+                if (f.GetType().Name == "MessageBoxForm")
+                {
+                    Boxes.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f));
+                    f.Close();
+                }
+                else if (f.GetType().Name == "DialogForm" && Answer != null)
+                {
+                    // Mono's file dialog: the editable box takes the name, then Open or Save.
+                    Control[] controls = f.Controls.Cast<Control>().ToArray();
+                    controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = Answer;
+                    Answer = null;
+                    controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+                }
             }
         }
 
