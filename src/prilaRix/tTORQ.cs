@@ -67,6 +67,7 @@ namespace prilaRix
 
             dispAvg = 0;
             avgIDX = 0;
+            avgSUM = 0;
 
             // lowTHR is scaled down by ten to give avgThr.
             avgThr = lowTHR / 10f;
