@@ -11,8 +11,8 @@ using System.Threading;
 
 namespace System.Management
 {
-    public enum ImpersonationLevel { Default, Anonymous, Identify, Impersonate, Delegate }
-    public enum AuthenticationLevel { Default, None, Connect, Call, Packet, PacketIntegrity, PacketPrivacy, Unchanged = -1 }
+    public enum ImpersonationLevel { Impersonate = 3 }
+    public enum AuthenticationLevel { Default = 0 }
 
     public class ConnectionOptions
     {
@@ -23,8 +23,7 @@ namespace System.Management
 
     public class ManagementPath
     {
-        public ManagementPath(string path) { Path = path; }
-        public string Path { get; set; }
+        public ManagementPath(string path) { }
     }
 
     public class ManagementScope
@@ -37,7 +36,7 @@ namespace System.Management
     public class ObjectQuery
     {
         public ObjectQuery(string queryString) { QueryString = queryString; }
-        public string QueryString { get; set; }
+        internal string QueryString { get; private set; }
     }
 
     public class WqlEventQuery : ObjectQuery
