@@ -729,7 +729,7 @@ namespace dalveLix
 
             if (recKey.Count > 300)
             {
-                foreach(var kvp in recKey.Where(kvp => kvp.Value < ctick).ToList())
+                foreach(var kvp in recKey.Where(kvp => kvp.Value < ctick - 30).ToList())
                 {
                     recKey.Remove(kvp.Key);
                 }

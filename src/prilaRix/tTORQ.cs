@@ -226,7 +226,7 @@ namespace prilaRix
                             {
                                 //capture the sudden decrease value.
                                 //make a threshold to decide the peak is end.
-                                if (torque < fPeakDownTHR)
+                                if (Math.Abs(torque) < fPeakDownTHR)
                                 {
                                     firstPeak = peak;
                                     fPeakSQ = peakSQ;

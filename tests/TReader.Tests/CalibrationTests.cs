@@ -142,6 +142,13 @@ namespace TReader.Tests
             Assert.Equal(20.0, pValue);
             Assert.Equal(20f, tTORQ.firstPeak);
             Assert.Equal(100u, tTORQ.fPeakSQ);
+
+            // counter-clockwise: the release is judged on the magnitude too
+            tTORQ.restart(SMODE.fPEAK, 0.8f, true, 10f, 0f);
+            for (uint s = 1; s <= 12; s++) Assert.NotEqual(2, Track(s, s * -5f, out value, out pValue, out p80));
+            Assert.Equal(2, Track(13, -40f, out value, out pValue, out p80));
+            Assert.Equal(-60.0, pValue);
+            Assert.Equal(12u, tTORQ.fPeakSQ);
         }
     }
 }

@@ -235,6 +235,11 @@ namespace TReader.Tests
             Assert.False(URTR.duplicated(new xWrenchRec { tID = 501, seqno = 10 }));
             URTR.recKey[(501u << 16) | 9u] = (uint)(DateTime.Now.Ticks / 10000000) - 1;
             Assert.False(URTR.duplicated(new xWrenchRec { tID = 501, seqno = 9 }));
+
+            // past 300 keys only expired ones are dropped: one seen a second ago stays
+            URTR.recKey[(501u << 16) | 9u] = (uint)(DateTime.Now.Ticks / 10000000) + 29;
+            for (int n = 0; n <= 300; n++) URTR.duplicated(new xWrenchRec { tID = 700, seqno = n });
+            Assert.True(URTR.duplicated(new xWrenchRec { tID = 501, seqno = 9 }));
         }
     }
 }
