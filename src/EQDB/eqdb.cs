@@ -132,7 +132,15 @@ namespace EQDB
                 return blnFileOpen;
             }
             // An existing file at path is replaced with an empty one.
-            SQLiteConnection.CreateFile(path);
+            try
+            {
+                SQLiteConnection.CreateFile(path);
+            }
+            catch (Exception ex)
+            {
+                CMM.showMSG(ex.Message);
+                return blnFileOpen;
+            }
 
             string cnnStr = string.Format("Data Source={0};Version=3;", path);
             string sql = "CREATE TABLE appInfo (appName  VARCHAR (16) NOT NULL PRIMARY KEY, " +
@@ -363,7 +371,7 @@ namespace EQDB
         }
         /// <summary>
         /// Returns the chosen path, or null if the user cancels, declines the delete, or the delete
-        /// fails.
+        /// or the creation fails.
         /// </summary>
         public static string fileNewDB()
         {
@@ -409,8 +417,7 @@ namespace EQDB
                         return null;
                     }
                 }
-                // The result is not checked, so the path is remembered even when creation failed.
-                createHistDB(outDB);
+                if (!createHistDB(outDB)) return null;
                 setGetDefaultDB(outDB);
             }
 
@@ -420,7 +427,7 @@ namespace EQDB
 
         /// <summary>
         /// An existing file is opened as is with no validDB check; a new name is created as a fresh
-        /// database.
+        /// database, and null is returned if that fails.
         /// </summary>
         public static string dbOpenNew()
         {
@@ -451,7 +458,7 @@ namespace EQDB
                    setGetDefaultDB(openFileDB.FileName);
                     return openFileDB.FileName;
                }
-               createHistDB(outDB);
+               if (!createHistDB(outDB)) return null;
                setGetDefaultDB(outDB);
             }
 

@@ -175,6 +175,12 @@ namespace TReader.Tests
             Assert.Equal(created, eqdb.setGetDefaultDB(null));
             Assert.Equal(created, Ui.Run(() => Ui.Field<Label>(f, "lbDbPath").Text));
             Assert.Equal(created, CMM.histDB);
+
+            // A name that cannot be created is reported and the current file stays.
+            OpenHistory("/proc/new.db");
+            Assert.Single(Ui.Boxes);
+            Assert.Equal(created, eqdb.setGetDefaultDB(null));
+            Assert.Equal(created, CMM.histDB);
         }
     }
 }
