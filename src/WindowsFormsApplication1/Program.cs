@@ -113,7 +113,7 @@ namespace WindowsFormsApplication1
         }
 
         /// <summary>
-        /// Runs on a WMI callback thread and writes to the shared dictionary with no lock.
+        /// Runs on a WMI callback thread and writes to the shared dictionary under its lock.
         /// </summary>
         void usbSerialInserted(object sender, EventArrivedEventArgs ev)
         {
@@ -141,7 +141,7 @@ namespace WindowsFormsApplication1
            
                 // A port that is already known keeps its existing record and state, so plugging it
                 // in again does not reset a REMOVED entry here.
-                if (!mPorts.ContainsKey(portId))
+                lock (mPorts) if (!mPorts.ContainsKey(portId))
                 {
                     RCVREC u = new RCVREC();
                     u.portName = portId;
@@ -182,7 +182,7 @@ namespace WindowsFormsApplication1
                 RCVREC u;
                 // Marks the port rather than removing it, leaving the owner of the dictionary to
                 // close the port and drop the entry.
-                if (mPorts.TryGetValue(portId, out u))
+                lock (mPorts) if (mPorts.TryGetValue(portId, out u))
                 {
                     System.Diagnostics.Debug.WriteLine(String.Format("Removing {0} ...", portId));
                     u.state = dalveLix.DSTA.REMOVED;

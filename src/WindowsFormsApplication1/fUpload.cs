@@ -98,15 +98,15 @@ namespace WindowsFormsApplication1 {
                         t.rid = eqdb.insertHist(t, CMM.histDB);
                         addUploadList(1, t);
                     }else if(qr.FOUND) {
+                        RCVREC t2 = (RCVREC)qr.Tag;
                         gbUpload.BeginInvoke(new Action(() => {
-                            RCVREC t2 = (RCVREC)qr.Tag;
                             gbUpload.Text = ML.tr(3, "Tester Connected");
                         }));
                     }else if(qr.LOST) {
                         // Several ports can hold devices, so the header shows "No Device" only
                         // when no port is still at DISCOVERED or above.
                         bool lost = true;
-                        foreach(KeyValuePair<string, RCVREC> rec in rcvDic) {
+                        lock(rcvDic) foreach(KeyValuePair<string, RCVREC> rec in rcvDic) {
                             if(rec.Value.state >= DSTA.DISCOVERED) {
                                 lost = false;
                                 break;
@@ -150,22 +150,30 @@ namespace WindowsFormsApplication1 {
             int offset = 0, remain = 0, start = 0, end = 0;
 
             RCVREC dev;
-            if(!rcvDic.TryGetValue(sp.PortName, out dev)) return;
+            lock(rcvDic) if(!rcvDic.TryGetValue(sp.PortName, out dev)) return;
             if(!sp.IsOpen) return;
+            // The unfinished line or frame left at the end of the last event comes first.
+            if(dev.partial != null) {
+                Array.Copy(dev.partial, buf1, dev.partial.Length);
+                i = dev.partial.Length;
+            }
             try {
                 while(sp.BytesToRead > 0) {
                     remain = 2048 - i;
-                    // When fewer than 128 bytes are free, the unconsumed bytes from offset onward
-                    // move to the front. Example: i=1950 and offset=1900 give i=50, leaving 1998
-                    // bytes free for the next Read.
+                    // When fewer than 128 bytes are free, the unconsumed bytes from end onward
+                    // move to the front. Example: i=1950 and end=1900 give i=50, leaving 1998
+                    // bytes free for the next Read. Unconsumed bytes that still fill the buffer
+                    // hold no line or frame and are dropped.
                     if(remain < 128) {
                         remain = 0;
-                        for(int k = offset; k < i; k++) {
+                        for(int k = end; k < i; k++) {
                             buf1[remain++] = buf1[k];
                         }
-                        i = i - offset;
+                        i = i - end;
                         offset = 0;
-                        start = 0;
+                        start = start - end;
+                        end = 0;
+                        if(i > 1920) i = start = 0;
                         remain = 2048 - i;
                     }
                     i += sp.Read(buf1, i, remain);
@@ -272,6 +280,7 @@ namespace WindowsFormsApplication1 {
                         }else start++;
                     }
                 }
+                dev.partial = buf1.Skip(end).Take(i - end).ToArray();
             }catch(Exception ex) {
                 Console.WriteLine(ex.Message);
             }
@@ -327,7 +336,7 @@ namespace WindowsFormsApplication1 {
             // because a Dictionary cannot be changed while it is being enumerated.
             Stack<String> delKey = new Stack<string>();
             do {
-                foreach(KeyValuePair<String, RCVREC> dRec in rcvDic) {
+                lock(rcvDic) foreach(KeyValuePair<String, RCVREC> dRec in rcvDic) {
                     RCVREC dev = dRec.Value;
                     if(dev.state < 0) {
                         delKey.Push(dRec.Key);
@@ -361,12 +370,12 @@ namespace WindowsFormsApplication1 {
                         if(bQueue != null) bQueue.Add(new QPACKET() { LOST = true, Tag = dev });
                     }
                 }
-                while (delKey.Count > 0) rcvDic.Remove(delKey.Pop());
+                lock(rcvDic) while (delKey.Count > 0) rcvDic.Remove(delKey.Pop());
                 Thread.Sleep(1000);
             }while(keepRunning);
             // Runs only after keepRunning turns false, at most about one sleep after closing. The
             // handler is detached before Close so no more reads arrive.
-            foreach(KeyValuePair<string, RCVREC> dRec in rcvDic) {
+            lock(rcvDic) foreach(KeyValuePair<string, RCVREC> dRec in rcvDic) {
                 try {
                     if(dRec.Value.port.IsOpen) {
                         dRec.Value.port.DataReceived -= new SerialDataReceivedEventHandler(serialReceived);
@@ -582,6 +591,7 @@ namespace WindowsFormsApplication1 {
                     dgvUpload.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
                 }
             }catch(Exception e1) {
+                CMM.showMSG(e1.Message);
                 Console.WriteLine(e1.Message);
                 Console.WriteLine(sql);
             }
@@ -610,13 +620,13 @@ namespace WindowsFormsApplication1 {
             for(int j = 0; j < dgvUpload.ColumnCount; j++) {
                 ws.Cell(1, j+1).Value = dgvUpload.Columns[j].HeaderCell.Value.ToString();
             }
-            ws.Cell(1, 5).Style.Alignment.SetHorizontal(ClosedXML.Excel.XLAlignmentHorizontalValues.Right);
+            ws.Cell(1, 4).Style.Alignment.SetHorizontal(ClosedXML.Excel.XLAlignmentHorizontalValues.Right);
 
             for(int i = 0; i < dgvUpload.RowCount; i++) {
                 for(int j = 0; j < dgvUpload.ColumnCount; j++) {
                     ws.Cell(i + 2, j + 1).Value = dgvUpload[j, i].Value.ToString();
                 }
-                ws.Cell(i + 2, 5).Style.Alignment.SetHorizontal(ClosedXML.Excel.XLAlignmentHorizontalValues.Right);
+                ws.Cell(i + 2, 4).Style.Alignment.SetHorizontal(ClosedXML.Excel.XLAlignmentHorizontalValues.Right);
             }
             ws.Columns().AdjustToContents();
 

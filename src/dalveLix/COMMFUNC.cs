@@ -102,7 +102,7 @@ namespace dalveLix
         /// </summary>
         public static void stopLoop()
         {
-            foreach (RCVREC dev in monitored.Values)
+            lock (monitored) foreach (RCVREC dev in monitored.Values)
             {
                 if (dev.port != null && dev.port.IsOpen) dev.port.Close();
             }

@@ -163,6 +163,11 @@ namespace dalveLix
         public uint overTorqDate;
         public uint TCount;
         public byte[] response;
+        /// <summary>
+        /// Received bytes of a line or frame that is not complete yet, kept for the next receive
+        /// event.
+        /// </summary>
+        public byte[] partial;
         public byte[] bModel;
         public byte[] bSerial;
 

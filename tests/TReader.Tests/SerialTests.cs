@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using dalveLix;
 using WindowsFormsApplication1;
@@ -61,7 +63,13 @@ namespace TReader.Tests
             Assert.Equal(DSTA.UNKNOW, dev.state);
             Assert.Equal("No Device", Header());
 
-            Answer(dev, Ack(1));
+            // The ACK with a reading right behind it, both handled while the window's thread is busy.
+            Ui.Run(() =>
+            {
+                Answer(dev, Ack(1).Concat(Encoding.ASCII.GetBytes("4.75 N.m OK\r\n")).ToArray());
+                for (int i = 0; i < 100 && f.bQueue.Count > 0; i++) Thread.Sleep(20);
+                Thread.Sleep(200);
+            });
             Assert.Equal(DSTA.DISCOVERED, dev.state);
             Assert.Equal(0x1234, dev.id);
             Assert.True(Ui.Until(() => Header() == "Tester Connected"));
@@ -73,14 +81,16 @@ namespace TReader.Tests
             RCVREC dev = StartWithTester();
             SerialPort port = Answer(dev, Ack(515));
             Ui.Run(() => Ui.Field<TextBox>(f, "tbTag").Text = "bolt-7");
-            tester.Send(port, System.Text.Encoding.ASCII.GetBytes("12.5 N.m OK\r\nno value here\r\n-3.25 lbf.in LO\r\n"));
+            tester.Send(port, Encoding.ASCII.GetBytes("12.5 N.m OK\r\nno value here\r\n-3.25 lbf.in LO\r\n30.2"));
+            tester.Send(port, Encoding.ASCII.GetBytes("5 lbf.ft HI\r\n"));
 
             DataGridView grid = Ui.Field<DataGridView>(f, "dgvUpload");
-            Assert.True(Ui.Until(() => grid.RowCount == 2));
+            Assert.True(Ui.Until(() => grid.RowCount == 3));
             List<object[]> rows = Ui.Rows(CMM.histDB, "SELECT rid, tag, unit, torque2, result FROM torx WHERE tag = 'bolt-7' ORDER BY rid");
-            Assert.Equal(2, rows.Count); // the line with no number stores nothing
+            Assert.Equal(3, rows.Count); // the line with no number stores nothing
             Assert.Equal(new object[] { "bolt-7", 0L, 12.5, 2 }, rows[0].Skip(1));
             Assert.Equal(new object[] { "bolt-7", 1L, -3.25, 1 }, rows[1].Skip(1));
+            Assert.Equal(new object[] { "bolt-7", 2L, 30.25, 3 }, rows[2].Skip(1)); // a line split over two reads
             Ui.Run(() =>
             {
                 Assert.Equal(rows[0][0].ToString(), grid[0, 0].Value);
@@ -88,6 +98,13 @@ namespace TReader.Tests
                 Assert.Equal("OK", grid[5, 0].Value);
                 Assert.Equal("in.lb", grid[4, 1].Value);
             });
+
+            // A burst longer than the receive buffer stores each line once.
+            Ui.Run(() => Ui.Field<TextBox>(f, "tbTag").Text = "burst");
+            tester.Send(port, Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(1, 300).Select(n => n + " N.m OK\r\n"))));
+            Assert.True(Ui.Until(() => grid.RowCount == 303));
+            Assert.Equal(Enumerable.Range(1, 300).Select(n => (object)(double)n),
+                Ui.Rows(CMM.histDB, "SELECT torque2 FROM torx WHERE tag = 'burst' ORDER BY rid").Select(r => r[0]));
         }
 
         [Fact]
