@@ -408,8 +408,8 @@ namespace dalveLix
             string curLang = (string)Registry.GetValue(key, valueName, null);
             if (set) {
                 string resKeyName = APP.appName;
-                // OpenSubKey returns null when the key does not exist, so userRoot is null then.
-                using (RegistryKey userRoot = Registry.CurrentUser.OpenSubKey(resKeyName, true)) {
+                // CreateSubKey opens the key for writing, creating it on the first run.
+                using (RegistryKey userRoot = Registry.CurrentUser.CreateSubKey(resKeyName)) {
                     if (string.IsNullOrWhiteSpace(nuLang)) {
                         userRoot.DeleteValue(valueName, false);
                     } else {

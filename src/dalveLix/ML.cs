@@ -90,6 +90,7 @@ namespace dalveLix
                     }
                     iCol++;
                 }
+                workbook.Dispose();
             } catch (Exception e) {
                 MessageBox.Show($"langsets.xlsx open failed:{e.Message}");
             }

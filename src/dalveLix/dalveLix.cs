@@ -231,7 +231,7 @@ namespace dalveLix
             int i;
             UInt16 checkcrc = 0x8821; //16bit depart value
 
-            if (dLen + offset > pkt.Length || dLen < 0) return false;
+            if (dLen + offset + 2 > pkt.Length || dLen < 0) return false;
 
             for (i = 0; i < dLen; i++)
             {
@@ -326,7 +326,7 @@ namespace dalveLix
                 yy = 2000;
                 err++;
             }
-            if (err == 0)
+            if (err == 0 && dd <= DateTime.DaysInMonth(yy, mm))
                 return new DateTime(yy, mm, dd, hh, mi, ss);
             DateTime now = DateTime.Now;
             return new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
@@ -391,6 +391,12 @@ namespace dalveLix
             {
                 Console.WriteLine(ex.Message);
                 ret = -2;
+            }
+            catch (Exception)
+            {
+                // A write that fails after Open releases the port before the error goes on.
+                port.Close();
+                throw;
             }
             if (ret > 0)
             {
@@ -476,6 +482,12 @@ namespace dalveLix
             {
                 Console.WriteLine(ex.Message);
                 ret = -2;
+            }
+            catch (Exception)
+            {
+                // A write that fails after Open releases the port before the error goes on.
+                port.Close();
+                throw;
             }
             if (ret > 0)
             {
@@ -590,6 +602,7 @@ namespace dalveLix
             catch(System.Exception ex)
             {
                 Console.WriteLine("{0}:{1}", devInfo.portName, ex.Message);
+                return null;
             }
 
             i = 0;
@@ -752,7 +765,7 @@ namespace dalveLix
                                      typeof(WrenchPacketByte));
             pinedPacket.Free();
 
-            if (wPkt.command != 0xe2 && wPkt.length < 24)
+            if (wPkt.command != 0xe2 || wPkt.length < 24)
             {
                 if (wPkt.length > 0) Console.WriteLine(String.Format("Packet Error CMD:{0}, LEN{1}", wPkt.command, wPkt.length));
                 return null;

@@ -28,6 +28,7 @@ namespace TReader.Tests
         public void StoredLanguageStartsTheWindowInItAndTheCogShowsTheChoice()
         {
             Ui.Run(() => Ui.Start().Close());
+            Registry.CurrentUser.DeleteSubKeyTree(APP.appName, false); // as on the first run
             CMM.setDefLangUnit(true, "zh-TW");
             Assert.Equal("zh-TW", Registry.GetValue(Key, "LANG", null));
             fUpload f = Ui.Start();

@@ -76,6 +76,11 @@ namespace TReader.Tests
             Assert.Equal(new byte[] { 6, 0xEB, 0x01 }, sent.Skip(3).Take(3));
             Assert.True(URTR.calcCRC(sent, 3, 3, false));
             Assert.Equal(new byte[] { 7, 0xEB, 0x55, 0xAA }, answer.Skip(1).Take(4));
+
+            // a write that times out leaves the port closed
+            tester.StopOutput();
+            Assert.Throws<TimeoutException>(() => URTR.runCmdEx(new byte[] { 0, 6, 0xEB, 0x01, 0, 0 }, ref dev));
+            Assert.True(tester.HungUp);
         }
 
         void Received(object sender, SerialDataReceivedEventArgs e)
@@ -214,6 +219,10 @@ namespace TReader.Tests
             Assert.Null(URTR.getWrcPkt(new byte[23], 0));
             Assert.Null(URTR.getWrcPkt(Packet(24, 0x21, 2, 1, 1, 0), 3));
             Assert.Null(URTR.getWrcPkt(Packet(40, 0x21, 2, 1, 1, 0).Take(30).ToArray(), 2)); // length past the data
+            Assert.Null(URTR.getWrcPkt(Packet(20, 0x21, 2, 1, 1, 0), 2)); // too short for a wrench packet
+            byte[] other = Packet(24, 0x21, 2, 1, 1, 0);
+            other[4] = 0xE3;
+            Assert.Null(URTR.getWrcPkt(other, 2)); // another command
         }
 
         [Fact]

@@ -23,9 +23,12 @@ namespace TReader.Tests
         [DllImport("libc")] static extern IntPtr write(int fd, byte[] buf, IntPtr count);
         [DllImport("libc")] static extern int poll(ref PollFd fds, uint nfds, int timeout);
         [DllImport("libc")] static extern int close(int fd);
+        [DllImport("libc")] static extern int open(string path, int flags);
+        [DllImport("libc")] static extern int ioctl(int fd, int request, int arg);
         struct PollFd { public int fd; public short events, revents; }
 
         readonly int fd;
+        readonly string slave;
 
         public Pty(string portName)
         {
@@ -34,7 +37,8 @@ namespace TReader.Tests
             unlockpt(fd);
             string link = Path.Combine(Environment.CurrentDirectory, portName);
             File.Delete(link);
-            symlink(Marshal.PtrToStringAnsi(ptsname(fd)), link);
+            slave = Marshal.PtrToStringAnsi(ptsname(fd));
+            symlink(slave, link);
         }
 
         public void Write(params byte[] data) { write(fd, data, (IntPtr)data.Length); }
@@ -59,6 +63,20 @@ namespace TReader.Tests
         }
 
         public void Dispose() { close(fd); }
+
+        /// <summary>Suspends the port's output (TCXONC, TCOOFF), so its writes wait.</summary>
+        public void StopOutput()
+        {
+            int s = open(slave, 2 | 0x100);
+            ioctl(s, 0x540A, 0);
+            close(s);
+        }
+
+        /// <summary>True when no one holds the port open (the tester's end sees a hangup).</summary>
+        public bool HungUp
+        {
+            get { var p = new PollFd { fd = fd, events = 1 }; poll(ref p, 1, 0); return (p.revents & 0x10) != 0; }
+        }
 
         /// <summary>
         /// Sends data to the port and, once it is there, raises DataReceived as Windows does
