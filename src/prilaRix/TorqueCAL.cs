@@ -388,7 +388,8 @@ namespace prilaRix
                 List<double> errList = new List<double>();
                 foreach (Torque lDD in DDS)
                 {
-                    if (!lDD.sel) { continue; }
+                    // A zero torque has no percent error, so it is left out as in getMinErrLinear.
+                    if (!lDD.sel || lDD.torq0 == 0) { continue; }
                     double trqV2 = Math.Abs(lDD.torq0);
                     double adcV2 = Math.Abs(adc2torque(lDD.adc, ref fK));
                         adcV2 = Math.Round(adcV2, fixP);
@@ -399,7 +400,7 @@ namespace prilaRix
                         ext = err;
                     }
                 }
-                // Average throws if no rows are selected. Also, a torq0 of 0 makes err infinite.
+                // Average throws if no selected row has a torque.
                 double avg = errList.Average();
                 double sum_ERR2 = errList.Select(vv => (vv - avg) * (vv - avg)).Sum();
                 // This is the standard deviation of the errors, not their RMS, so a constant bias

@@ -43,6 +43,8 @@ namespace TReader.Tests
             Assert.Equal(new[] { 4096, 2048, 512, 2560 }, rst.Take(4));
             Assert.Equal(3, rst[5]); // a triple passed the 8% floor and the near-10% check
             Assert.Contains(1, new[] { rst[4] >> 16, (rst[4] >> 8) & 0xFF, rst[4] & 0xFF });
+            rows.Add(new Torque { adc = 0, torq0 = 0f, sel = true }); // a zero-load point
+            Assert.Equal(rst, CAL.getMinErrCurve(ref rows, 100, true));
 
             Assert.True(CAL.checkP10P(new List<double> { 50, 23.9 }, 200));
             Assert.False(CAL.checkP10P(new List<double> { 50, 24.1, 15.9 }, 200));
