@@ -147,7 +147,7 @@ namespace WindowsFormsApplication1 {
             SerialPort sp = (SerialPort)sender;
             byte[] buf1 = new byte[2048];
             int i = 0;
-            int offset = 0, remain = 0, start = 0, end = 0;
+            int remain = 0, start = 0, end = 0;
 
             RCVREC dev;
             lock(rcvDic) if(!rcvDic.TryGetValue(sp.PortName, out dev)) return;
@@ -170,7 +170,6 @@ namespace WindowsFormsApplication1 {
                             buf1[remain++] = buf1[k];
                         }
                         i = i - end;
-                        offset = 0;
                         start = start - end;
                         end = 0;
                         if(i > 1920) i = start = 0;
@@ -223,7 +222,6 @@ namespace WindowsFormsApplication1 {
                                             }
                                         }else dev.pMCU = -1;
                                     }else dev.id = -1;
-                                    offset += len;
                                 }else {
                                     // Any other valid frame is kept as the reply only while a
                                     // request is pending and its command byte matches byte 2 of
