@@ -145,7 +145,7 @@ namespace WindowsFormsApplication1 {
         /// </summary>
         private void serialReceived(object sender, SerialDataReceivedEventArgs e) {
             SerialPort sp = (SerialPort)sender;
-            byte[] buf1 = new byte[2048];
+            byte[] buf1 = new byte[CMM.MAX_PKT_BUFF];
             int i = 0;
             int remain = 0, start = 0, end = 0;
 
@@ -159,7 +159,7 @@ namespace WindowsFormsApplication1 {
             }
             try {
                 while(sp.BytesToRead > 0) {
-                    remain = 2048 - i;
+                    remain = CMM.MAX_PKT_BUFF - i;
                     // When fewer than 128 bytes are free, the unconsumed bytes from end onward
                     // move to the front. Example: i=1950 and end=1900 give i=50, leaving 1998
                     // bytes free for the next Read. Unconsumed bytes that still fill the buffer
@@ -173,7 +173,7 @@ namespace WindowsFormsApplication1 {
                         start = start - end;
                         end = 0;
                         if(i > 1920) i = start = 0;
-                        remain = 2048 - i;
+                        remain = CMM.MAX_PKT_BUFF - i;
                     }
                     i += sp.Read(buf1, i, remain);
                     // 3,000,000 ticks is 300 ms at 100 ns per tick. deviceMonitor measures silence
@@ -183,14 +183,14 @@ namespace WindowsFormsApplication1 {
                     // Each check reads two bytes (the marker and the length, or CR and LF), so the
                     // scan stops one byte short of the data end.
                     while(start < i - 1) {
-                        if(buf1[start] == 0xa5) {
+                        if(buf1[start] == CMD.START) {
                             // The length byte counts the whole frame. The CRC check covers its
                             // first len-2 bytes, and a frame that runs past the received data
                             // waits for the next read.
                             byte len = buf1[start + 1];
                             if(start + len > i) break;
                             if(URTR.calcCRC(buf1, start, len - 2, false)) {
-                                if(buf1[start + 2] == 0xF0) {//discovery ACK
+                                if(buf1[start + 2] == CMD.DISCOVERY) {//discovery ACK
                                     if(len >= 8) {
                                         // Device id is little-endian in bytes 5 and 6, so bytes
                                         // 0x34, 0x12 give 0x1234. Longer ACKs add type and model
@@ -291,7 +291,7 @@ namespace WindowsFormsApplication1 {
         /// </summary>
         private void sendDiscovery(ref RCVREC dev, long diff) {
             byte len = 6;
-            byte[] buf = new byte[]{ 0xa5, len, 0xf0, 0x0, 0x0, 0x0};
+            byte[] buf = new byte[]{ CMD.START, len, CMD.DISCOVERY, 0x0, 0x0, 0x0};
             URTR.calcCRC(buf, 0, len - 2, true);
             if(dev.port == null || !dev.port.IsOpen) {
                 SerialPort sp = new SerialPort(dev.portName);

@@ -349,7 +349,7 @@ namespace dalveLix
             XXTEA.ranXor(iCmds, true);
             byte[] encCmds = XXTEA.Encrypt(iCmds, xxkey);
             byte[] sendCmd = new byte[encCmds.Length + 2];
-            sendCmd[0] = 0xA8;
+            sendCmd[0] = CMD.ENCRYPTED;
             sendCmd[1] = (byte)(encCmds.Length + 2);
             Array.Copy(encCmds, 0, sendCmd, 2, encCmds.Length);
 
@@ -426,7 +426,7 @@ namespace dalveLix
 
                 if (recLen > 4)
                 {
-                    if (buff[0] == 0xa8)
+                    if (buff[0] == CMD.ENCRYPTED)
                     {
                         int blen = buff[1] - 2;
                         var dRetCmds = buff.Skip(2).Take(blen).ToArray();
@@ -515,7 +515,7 @@ namespace dalveLix
 
                 if (recLen > 0)
                 {
-                    if (buff[0] == 0xA5 && buff[2] == cmds[2])
+                    if (buff[0] == CMD.START && buff[2] == cmds[2])
                     {
                         if (calcCRC(buff, 0, buff[1] - 2, false)) ///2 bytes: crc;
                         {
@@ -765,7 +765,7 @@ namespace dalveLix
                                      typeof(WrenchPacketByte));
             pinedPacket.Free();
 
-            if (wPkt.command != 0xe2 || wPkt.length < 24)
+            if (wPkt.command != CMD.DRAIN_UPLOAD || wPkt.length < 24)
             {
                 if (wPkt.length > 0) Console.WriteLine(String.Format("Packet Error CMD:{0}, LEN{1}", wPkt.command, wPkt.length));
                 return null;
