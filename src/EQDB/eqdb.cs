@@ -124,12 +124,10 @@ namespace EQDB
         /// </summary>
         public static bool createHistDB(string path)
         {
-            bool blnFileOpen = false;
             // A directory at this path would make CreateFile fail, so give up early.
             if (System.IO.Directory.Exists(path))
             {
-                blnFileOpen = false;
-                return blnFileOpen;
+                return false;
             }
             // An existing file at path is replaced with an empty one.
             try
@@ -139,7 +137,7 @@ namespace EQDB
             catch (Exception ex)
             {
                 CMM.showMSG(ex.Message);
-                return blnFileOpen;
+                return false;
             }
 
             string cnnStr = string.Format("Data Source={0};Version=3;", path);
@@ -171,7 +169,7 @@ namespace EQDB
             catch (Exception ex)
             {
                 CMM.showMSG(ex.Message);
-                return blnFileOpen;
+                return false;
             }
 
             sql = "CREATE TABLE " + TBLNAME + "( " +

@@ -47,8 +47,6 @@ namespace WindowsFormsApplication1 {
                     case 2: resultStr = "OK"; break;
                     case 3: resultStr = "HI"; break;
                 }
-                String val = String.Format("{0} {1}", wRec.torque2.ToString(), CMM.getUnitStr(wRec.unit));
-                String history = wRec.rid.ToString();
                 dgvUpload.Rows.Add( wRec.rid.ToString(), wRec.dt.ToString("yyyy/MM/dd HH:mm:ss"), wRec.tag, wRec.torque2.ToString(),
                                     CMM.getUnitStr(wRec.unit), resultStr );
                 dgvUpload.FirstDisplayedScrollingRowIndex = dgvUpload.RowCount - 1;
@@ -98,7 +96,6 @@ namespace WindowsFormsApplication1 {
                         t.rid = eqdb.insertHist(t, CMM.histDB);
                         addUploadList(1, t);
                     }else if(qr.FOUND) {
-                        RCVREC t2 = (RCVREC)qr.Tag;
                         gbUpload.BeginInvoke(new Action(() => {
                             gbUpload.Text = ML.tr(3, "Tester Connected");
                         }));
@@ -128,9 +125,7 @@ namespace WindowsFormsApplication1 {
         /// </summary>
         public static int getStrUnit(String uStr) {
             List<String> uList = new List<string>() { "N.m", "lbf.in", "lbf.ft", "kgf.cm", "Unknow unit" };
-            int i = 0;
-            i = uList.FindIndex((x => x.ToUpper().StartsWith(uStr.ToUpper())));
-            return i;
+            return uList.FindIndex(x => x.ToUpper().StartsWith(uStr.ToUpper()));
         }
 
         private void showConfigs(bool show) {

@@ -295,8 +295,7 @@ namespace dalveLix
             if (mods > 4)
                 torq++;
 
-            mods = (int)torq;
-            return mods;
+            return (int)torq;
         }
 
         /// <summary>

@@ -222,9 +222,9 @@ namespace dalveLix
             crcTemp ^= (byte)(crcTemp << 4);
 
             hi = crcTemp;
-            lo = (UInt16)(((UInt16)hi << 8) | (crc >> 8));
+            lo = (UInt16)((hi << 8) | (crc >> 8));
 
-            return (UInt16)(UInt16)(lo ^ (UInt16)(crcTemp >> 4) ^ (UInt16)((UInt16)hi << 3));
+            return (UInt16)(lo ^ (UInt16)(crcTemp >> 4) ^ (UInt16)(hi << 3));
         }
         public static bool calcCRC(Byte[] pkt, int offset, int dLen, bool set)
         {
@@ -377,7 +377,6 @@ namespace dalveLix
             port.WriteTimeout = 300;
 
             long waitEnd = 0;
-            int tr = 0;
             ret = -1;
             try
             {
@@ -770,19 +769,17 @@ namespace dalveLix
                 if (wPkt.length > 0) Console.WriteLine(String.Format("Packet Error CMD:{0}, LEN{1}", wPkt.command, wPkt.length));
                 return null;
             }
-            byte tmpBt;
             byte tStatus = 0;
 
             xWrenchRec xRec = new xWrenchRec();
             xRec.tID = wPkt.tID;
             xRec.seqno = wPkt.seqno;
             xRec.dTime = dateTimeFromLong(wPkt.time);
-            tmpBt = wPkt.fixPoint;
-            wPkt.fixPoint = (byte)(tmpBt & (byte)0x0F);
+            wPkt.fixPoint = (byte)(wPkt.fixPoint & 0x0F);
             if (wPkt.fixPoint < 6)
                 faXS = Math.Pow(10, wPkt.fixPoint);
 
-            xRec.unit = (byte)(wPkt.modeUnit & (byte)0x0F);
+            xRec.unit = (byte)(wPkt.modeUnit & 0x0F);
             xRec.mode = (byte)(wPkt.modeUnit >> 4);
 
             

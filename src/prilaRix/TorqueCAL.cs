@@ -144,7 +144,7 @@ namespace prilaRix
         /// </summary>
         public static double adc2torque(int adc, ref KPARMS KK)
         {
-            double fADC, down, up, tmH;
+            double fADC, down, tmH;
             double tmpADC = Math.Abs(adc);
             fADC = tmpADC * 1024;
             if (KK.KA == 0) return 0;
@@ -382,7 +382,6 @@ namespace prilaRix
                 fK.KA = (int)rstC[0];
                 fK.KB = (int)rstC[1];
                 fK.KC = (int)rstC[2];
-                ObservableCollection<Torque> nDDS = new ObservableCollection<Torque>();
                 
                 //calculate sum(Err^2) 
                 List<double> errList = new List<double>();
@@ -475,12 +474,8 @@ namespace prilaRix
         /// </summary>
         public static int[] getMinErrLinear(ref ObservableCollection<Torque> DDS, double fpDiv)
         {
-            Dictionary<int, double> curves = new Dictionary<int, double>();
             int i, j, K;
             int[] rst = new int[4];
-
-            //fix
-            int fixV = (int)Math.Log10(fpDiv);
 
             double V1, V3, v4;
             double minErr = 99999;
