@@ -60,7 +60,7 @@ namespace EQDB
         /// </summary>
         public static bool validDB(string path)
         {
-            bool validted = true;
+            bool validated = true;
 
             string sql = "SELECT * FROM appInfo";
 
@@ -82,14 +82,14 @@ namespace EQDB
                                 string appName = Convert.ToString(rdr["appName"]);
                                 if (!appName.Equals(APP.appName))
                                 {
-                                    validted = false;
+                                    validated = false;
                                 }
                                 // SQLite returns INTEGER as long; a NULL dbVer becomes 0 and fails
                                 // the check, since APP.dbVer is 100.
                                 int dbVer = (int)((rdr["dbVer"] as long?) ?? 0);
                                 if (dbVer < APP.dbVer)
                                 {
-                                    validted = false;
+                                    validated = false;
                                 }
                             }
                         }
@@ -116,7 +116,7 @@ namespace EQDB
                 CMM.showMSG(ex.Message);
                 return false;
             }
-            return validted;
+            return validated;
         }
         /// <summary>
         /// Creates appInfo with a single version row, then the history table and the tags table. It

@@ -70,10 +70,10 @@ namespace WindowsFormsApplication1
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // The "Global\\" prefix makes the name visible across all sessions, so a second copy
-            // started by another user on the same machine is refused too.
+            // started by target user on the same machine is refused too.
             using (Mutex mutex = new Mutex(false, "Global\\" + APP.appName))
             {
-                // A zero timeout tests the mutex without blocking; if another process holds it,
+                // A zero timeout tests the mutex without blocking; if target process holds it,
                 // this copy stops before any form is created.
                 if (!mutex.WaitOne(0, false))
                 {
@@ -102,8 +102,8 @@ namespace WindowsFormsApplication1
 
             // Watchers start on a worker thread, so insertWatcher and removeWatcher stay null for
             // a moment after construction; close() called that early would throw.
-            Thread vcpMonitor = new Thread(new ThreadStart(usbSerialMonitor));
-            vcpMonitor.Start();
+            Thread monitorThread = new Thread(new ThreadStart(usbSerialMonitor));
+            monitorThread.Start();
 
         }
         public void close()
@@ -117,24 +117,24 @@ namespace WindowsFormsApplication1
         /// </summary>
         void usbSerialInserted(object sender, EventArrivedEventArgs ev)
         {
-            ManagementBaseObject another = (ManagementBaseObject)ev.NewEvent["TargetInstance"];
+            ManagementBaseObject target = (ManagementBaseObject)ev.NewEvent["TargetInstance"];
 
-            string pnpid = (string)another["PNPDeviceID"];     
+            string pnpid = (string)target["PNPDeviceID"];     
             string portId=null;
 
             // Only these three VID/PID pairs are accepted; any other serial device leaves portId
             // null and is ignored.
             if (pnpid.Contains("VID_10C4") && pnpid.Contains("PID_EA60"))
             {
-                portId = (string)another["DeviceID"];
+                portId = (string)target["DeviceID"];
             }
             else if (pnpid.Contains("VID_0483") && pnpid.Contains("PID_5740"))
             {
-                portId = (string)another["DeviceID"];
+                portId = (string)target["DeviceID"];
             }
             else if (pnpid.Contains("VID_067B") && pnpid.Contains("PID_23D3"))
             {
-                portId = (string)another["DeviceID"];
+                portId = (string)target["DeviceID"];
             }
 
             if(portId!=null ){
@@ -156,25 +156,25 @@ namespace WindowsFormsApplication1
 
         void usbSerialRemoved(object sender, EventArrivedEventArgs ev)
         {
-            ManagementBaseObject another = (ManagementBaseObject)ev.NewEvent["TargetInstance"];
+            ManagementBaseObject target = (ManagementBaseObject)ev.NewEvent["TargetInstance"];
 
-            string pnpid = (string)another["PNPDeviceID"];
-            System.Diagnostics.Debug.WriteLine((string)another["PNPDeviceID"] + " Removed!");
-            System.Diagnostics.Debug.WriteLine((string)another["DeviceID"] + " Removed!");
-            System.Diagnostics.Debug.WriteLine((string)another["Name"] + " Removed!");
+            string pnpid = (string)target["PNPDeviceID"];
+            System.Diagnostics.Debug.WriteLine((string)target["PNPDeviceID"] + " Removed!");
+            System.Diagnostics.Debug.WriteLine((string)target["DeviceID"] + " Removed!");
+            System.Diagnostics.Debug.WriteLine((string)target["Name"] + " Removed!");
 
             string portId = null;
             if (pnpid.Contains("VID_10C4") && pnpid.Contains("PID_EA60"))
             {
-                portId = (string)another["DeviceID"];
+                portId = (string)target["DeviceID"];
             }
             else if (pnpid.Contains("VID_0483") && pnpid.Contains("PID_5740"))
             {
-                portId = (string)another["DeviceID"];
+                portId = (string)target["DeviceID"];
             }
             else if (pnpid.Contains("VID_067B") && pnpid.Contains("PID_23D3"))
             {
-                portId = (string)another["DeviceID"];
+                portId = (string)target["DeviceID"];
             }
 
             if (portId != null)

@@ -631,14 +631,14 @@ namespace WindowsFormsApplication1 {
         }
 
         private String chooseFile() {
-            String anwserString = null;
+            String fileName = null;
             OpenFileDialog ofd = new OpenFileDialog();
             ofd.Title = ML.tr(20, "Please Input File Name to Create New Excel file...");
             ofd.CheckFileExists = false;
             ofd.Filter = ML.tr(23, "Excel files") + " (*.xlsx)|*.xlsx";
             if(ofd.ShowDialog() == DialogResult.OK) {
                 if(ofd.FileName != null) {
-                    anwserString = ofd.FileName;
+                    fileName = ofd.FileName;
                     // Existing files are refused, so every export from this dialog starts a new
                     // workbook.
                     if(File.Exists(ofd.FileName)) {
@@ -648,10 +648,10 @@ namespace WindowsFormsApplication1 {
                         return null;
                     }
                 } else {
-                    anwserString = null;
+                    fileName = null;
                 }
             }
-            return anwserString;
+            return fileName;
         }
         #region Event Handler
         private void btnInquiry_Click(object sender, EventArgs e) {

@@ -751,18 +751,18 @@ namespace dalveLix
         }
         public static xWrenchRec getWrcPkt(byte[] buff, int start)
         {
-            double faXS = 1;
+            double scale = 1;
             ushort iValue3 = 0;
             if (buff == null || start < 0 || start > buff.Length - Marshal.SizeOf(typeof(WrenchPacketByte)))
             {
                 return null;
             }
-            GCHandle pinedPacket = GCHandle.Alloc(buff, GCHandleType.Pinned);
+            GCHandle pinnedPacket = GCHandle.Alloc(buff, GCHandleType.Pinned);
 
             var wPkt = (WrenchPacketByte)Marshal.PtrToStructure(
-                                     pinedPacket.AddrOfPinnedObject() + start,
+                                     pinnedPacket.AddrOfPinnedObject() + start,
                                      typeof(WrenchPacketByte));
-            pinedPacket.Free();
+            pinnedPacket.Free();
 
             if (wPkt.command != CMD.DRAIN_UPLOAD || wPkt.length < 24)
             {
@@ -777,7 +777,7 @@ namespace dalveLix
             xRec.dTime = dateTimeFromLong(wPkt.time);
             wPkt.fixPoint = (byte)(wPkt.fixPoint & 0x0F);
             if (wPkt.fixPoint < 6)
-                faXS = Math.Pow(10, wPkt.fixPoint);
+                scale = Math.Pow(10, wPkt.fixPoint);
 
             xRec.unit = (byte)(wPkt.modeUnit & 0x0F);
             xRec.mode = (byte)(wPkt.modeUnit >> 4);
@@ -802,19 +802,19 @@ namespace dalveLix
             {
                 xRec.tAngle = (float)(wPkt.tValue / 10.0);
                 xRec.mAngle = (float)(wPkt.mValue / 10.0);
-                xRec.mTorque = (float)(wPkt.mValue2 / faXS);
+                xRec.mTorque = (float)(wPkt.mValue2 / scale);
                 if (tStatus == 1 && start + 19 + 6 < buff.Length)
                 {
                     iValue3 = buff[start + 18 + 6];
                     iValue3 |= (ushort)((uint)buff[start + 19 + 6] << 8);
 
-                    xRec.tTorque = (float)(iValue3 / faXS); // fix tTorque in newer transducer scb
+                    xRec.tTorque = (float)(iValue3 / scale); // fix tTorque in newer transducer scb
                 } 
             }
            else
            {
-                xRec.tTorque = (float)(wPkt.tValue / faXS);
-                xRec.mTorque = (float)(wPkt.mValue / faXS);
+                xRec.tTorque = (float)(wPkt.tValue / scale);
+                xRec.mTorque = (float)(wPkt.mValue / scale);
            }
             xRec.upTol = (float)(wPkt.upTol / 10.0);
             xRec.downTol = (float)(wPkt.downTol / 10.0);
