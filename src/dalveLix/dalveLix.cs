@@ -360,7 +360,6 @@ namespace dalveLix
             byte[] buff = new byte[256];
 
             int recLen;
-            int iSkip = 6;
             byte[] key = XXTEA.rotKey(devInfo.rotKey);
             byte[] sendCmd = encCmd(cmds, key, ref devInfo);
 
@@ -408,7 +407,6 @@ namespace dalveLix
                         {
                             recLen += port.Read(buff, recLen, 256 - recLen);
                             waitEnd = DateTime.Now.Ticks + 3000000; //next timeout 300ms
-                            if (recLen > 3) iSkip = buff[1];
                         }
                         else
                         {
