@@ -70,10 +70,10 @@ namespace WindowsFormsApplication1
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // The "Global\\" prefix makes the name visible across all sessions, so a second copy
-            // started by target user on the same machine is refused too.
+            // started by another user on the same machine is refused too.
             using (Mutex mutex = new Mutex(false, "Global\\" + APP.appName))
             {
-                // A zero timeout tests the mutex without blocking; if target process holds it,
+                // A zero timeout tests the mutex without blocking; if another process holds it,
                 // this copy stops before any form is created.
                 if (!mutex.WaitOne(0, false))
                 {
