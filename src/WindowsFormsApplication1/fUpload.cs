@@ -167,7 +167,7 @@ namespace WindowsFormsApplication1 {
                         i = i - end;
                         start = start - end;
                         end = 0;
-                        if(i > 1920) i = start = 0;
+                        if(i > CMM.MAX_PKT_BUFF - 128) i = start = 0;
                         remain = CMM.MAX_PKT_BUFF - i;
                     }
                     i += sp.Read(buf1, i, remain);
